@@ -815,6 +815,11 @@ internal class LauncherForm : Form
     /// file.
     /// </summary>
     class Seg { public Job J; public int K; public long Start, Len; }
+    /// <summary>
+    /// One manifest line: the file's SHA-1, its size, whether it is installed only if absent, and
+    /// its '/'-separated path.
+    /// </summary>
+    class Entry { public string Sha, Path; public long Size; public bool Once; }
 
     /// <summary>
     /// Restores Done from the .seg file when the part has its full length and every value lies
