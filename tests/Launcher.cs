@@ -36,7 +36,7 @@ static class L
         return f;
     }
 
-    public static object Get(object o, string field) { return (o.GetType() == typeof(Type) ? (Type)o : o.GetType()).GetField(field, All).GetValue(o is Type ? null : o); }
+    public static object Get(object o, string field) { return o.GetType().GetField(field, All).GetValue(o); }
     public static void Set(object o, string field, object v) { o.GetType().GetField(field, All).SetValue(o, v); }
 
     /// <summary>
