@@ -64,8 +64,9 @@ static class L
     public static object Job(string dir, string sha, long size, string path = "f.bin")
     {
         object en = Nested("Entry", "Sha", sha, "Size", size, "Path", path);
+        int segs = (int)((size + SEG - 1) / SEG);
         return Nested("Job", "En", en, "Local", dir + path, "Part", dir + path + ".part", "State", dir + path + ".seg",
-            "Done", new long[(size + SEG - 1) / SEG], "Left", (int)((size + SEG - 1) / SEG));
+            "Done", new long[segs], "Left", segs);
     }
 
     /// <summary>
