@@ -442,8 +442,7 @@ internal class LauncherForm : Form
         {
             try
             {
-                string s = Client().DownloadString(site + "api/status.php").Trim();
-                string[] p = s.Split('\t');
+                string[] p = Client().DownloadString(site + "api/status.php").Trim().Split('\t');
                 serverUp = p[0] == "1";
                 online = (p.Length > 1) ? int.Parse(p[1]) : 0;
             }
@@ -451,8 +450,7 @@ internal class LauncherForm : Form
             try
             {
                 var list = new List<string[]>();
-                string n = Client().DownloadString(site + "api/news.php");
-                foreach (string line in n.Split('\n'))
+                foreach (string line in Client().DownloadString(site + "api/news.php").Split('\n'))
                 {
                     var f = line.Trim('\r').Split('\t');
                     // Keeps at most the first five lines that have four or more fields.
@@ -537,10 +535,9 @@ internal class LauncherForm : Form
             // Each line holds hash, size, a flag where "o" means install only if absent, and a
             // '/'-separated path. Lines without exactly four fields are skipped, and a non-numeric
             // size throws and fails the update.
-            foreach (string raw in manifest.Split('\n'))
+            foreach (string line in manifest.Split('\n'))
             {
-                string line = raw.TrimEnd('\r');
-                string[] f = line.Split('\t');
+                string[] f = line.TrimEnd('\r').Split('\t');
                 if (f.Length == 4)
                     entries.Add(new Entry { Sha = f[0], Size = long.Parse(f[1]), Once = (f[2] == "o"), Path = f[3] });
             }
@@ -715,8 +712,7 @@ internal class LauncherForm : Form
             while (threads.Exists(t => t.IsAlive))
             {
                 Thread.Sleep(250);
-                TimeSpan el = sw.Elapsed;
-                double nowS = el.TotalSeconds;
+                double nowS = sw.Elapsed.TotalSeconds;
                 long nowB = Interlocked.Read(ref dlDone);
                 if (nowS - lastSec >= 1.0)
                 {
@@ -840,7 +836,7 @@ internal class LauncherForm : Form
                     bool bad = false;
                     for (int i = 0; i < f.Length && !bad; i++)
                     {
-                        long max = Math.Min(SEG, size - (long)i * SEG);
+                        long max = Math.Min(SEG, size - i * SEG);
                         bad = !(long.TryParse(f[i], out v[i]) && v[i] >= 0 && v[i] <= max);
                     }
                     if (!bad) { Array.Copy(v, j.Done, v.Length); return; }
@@ -856,7 +852,7 @@ internal class LauncherForm : Form
                 {
                     for (int i = 0; i < j.Done.Length; i++)
                     {
-                        long start = (long)i * SEG, end = Math.Min(SEG, size - start);
+                        long start = i * SEG, end = Math.Min(SEG, size - start);
                         j.Done[i] = Math.Max(0, Math.Min(end, len - start));
                     }
                     return;
