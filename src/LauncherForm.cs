@@ -769,7 +769,7 @@ internal class LauncherForm : Form
             // The running executable is renamed to .old, not deleted, and the verified .new file
             // takes its name. The new copy is started and this one closes, and CleanOld removes
             // the .old file on the next start.
-            if (selfUpdate && File.Exists(Path.Combine(dir, "CALTATIA.exe.new")))
+            if (selfUpdate && File.Exists(Path.Combine(dir, SELF + ".new")))
             {
                 SetStatus("تحديث اللانشر... سيعاد تشغيله", "", 1);
                 string cur = Path.Combine(dir, SELF), old = cur + ".old";
@@ -1007,7 +1007,7 @@ internal class LauncherForm : Form
     void CleanOld()
     {
         // الحذف المتأخر: نسخة اللانشر القديمة كانت محمّلة أثناء التحديث، فتُحذف الآن في التشغيل التالي
-        try { File.Delete(Path.Combine(dir, "CALTATIA.exe.old")); } catch { }
+        try { File.Delete(Path.Combine(dir, SELF + ".old")); } catch { }
     }
 
     /// <summary>
