@@ -708,7 +708,7 @@ internal class LauncherForm : Form
             // The update thread monitors the workers every 250 ms until all have exited.
             var sw = Stopwatch.StartNew();
             long lastBytes = Interlocked.Read(ref dlDone), lastSave = 0;
-            double lastSec = 0, settled = 0;
+            double lastSec = 0, speed = 0;
             while (threads.Exists(t => t.IsAlive))
             {
                 Thread.Sleep(250);
@@ -719,7 +719,7 @@ internal class LauncherForm : Form
                     double inst = (nowB - lastBytes) / (nowS - lastSec);
                     // Speed is an exponential average refreshed once per second. With a previous 2
                     // MB/s and a new 4 MB/s, it becomes 2 × 0.7 + 4 × 0.3 = 2.6 MB/s.
-                    settled = settled <= 0 ? inst : settled * 0.7 + inst * 0.3;
+                    speed = speed <= 0 ? inst : speed * 0.7 + inst * 0.3;
                     lastBytes = nowB;
                     lastSec = nowS;
                 }
@@ -741,13 +741,13 @@ internal class LauncherForm : Form
                 string eta = "";
                 // An estimate is shown only above 1 KiB/s. 300 MB left at 2 MB/s is 150 s, which
                 // rounds up to 3 minutes.
-                if (settled > 1024 && need > nowB)
+                if (speed > 1024 && need > nowB)
                 {
-                    double secLeft = (need - nowB) / settled;
+                    double secLeft = (need - nowB) / speed;
                     eta = secLeft < 60 ? " — أقل من دقيقة" : " — باقي " + (int)Math.Ceiling(secLeft / 60) + " دقيقة تقريباً";
                 }
                 string label = String.Format("جارٍ تحميل التحديث: {0} / {1} ملف ({2:0.0} / {3:0.0} MB) — {4:0.0} MB/ث{5}",
-                    doneFiles, missing.Count, nowB / 1048576.0, need / 1048576.0, settled / 1048576.0, eta);
+                    doneFiles, missing.Count, nowB / 1048576.0, need / 1048576.0, speed / 1048576.0, eta);
                 // Exchange reads and clears the retry flag, so the retry notice appears only on
                 // ticks after a new retry.
                 if (Interlocked.Exchange(ref dlRetry, 0) > 0) label = "انقطع اتصال أحد الأجزاء، إعادة المحاولة (التحميل يكمل من حيث توقف)... " + label;
